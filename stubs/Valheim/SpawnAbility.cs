@@ -1,0 +1,6 @@
+// Stand-in for Valheim's SpawnAbility (spawns things on use); it does nothing here.
+using UnityEngine;
+
+public class SpawnAbility : MonoBehaviour
+{
+}
