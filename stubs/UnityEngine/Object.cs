@@ -18,7 +18,6 @@ namespace UnityEngine
         internal bool m_destroyed;
 
         public virtual string name { get { return m_name; } set { m_name = value; } }
-        public int GetInstanceID() { return m_id; }
 
         private static bool Dead(Object o) { return ReferenceEquals(o, null) || o.m_destroyed; }
         public static bool operator ==(Object a, Object b)
@@ -96,7 +95,6 @@ namespace UnityEngine
         internal Transform m_transform;
         private bool m_activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
         public GameObject(string name, params Type[] components)
         {
@@ -532,7 +530,7 @@ namespace UnityEngine
 
         private static bool Serializable(Type t)
         {
-            return (t.Attributes & TypeAttributes.Serializable) != 0 && !typeof(Delegate).IsAssignableFrom(t)
+            return Attribute.IsDefined(t, typeof(SerializableAttribute)) && !typeof(Delegate).IsAssignableFrom(t)
                 && !(t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Dictionary<,>));
         }
     }

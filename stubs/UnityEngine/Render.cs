@@ -67,7 +67,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public class Renderer : Component
@@ -178,14 +177,12 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) { m_values[name] = value; }
         public void EnableKeyword(string keyword) { m_keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { m_keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_keywords.Contains(keyword); }
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
         public void SetColor(string name, Color value) { m_colors[name] = value; }
-        public Color GetColor(string name) { return m_colors.TryGetValue(name, out Color c) ? c : Color.black; }
     }
 
     public class Texture : Object
@@ -207,7 +204,6 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public bool isReadable { get { return m_readable; } }
         public void SetPixels(Color[] colors)
         {
             if (!m_readable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
@@ -237,12 +233,10 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
+            return new Sprite { texture = texture, rect = rect, name = texture != null ? texture.name : "" };
         }
     }
 

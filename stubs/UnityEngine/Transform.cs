@@ -1,10 +1,9 @@
 // Stand-in for Unity's Transform and RectTransform: a parent/child hierarchy with local and world pose.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_parent;
         internal List<Transform> m_children = new List<Transform>();
@@ -19,7 +18,6 @@ namespace UnityEngine
         public Transform parent { get { return m_parent; } set { SetParent(value); } }
         public int childCount { get { return m_children.Count; } }
         public Transform GetChild(int index) { return m_children[index]; }
-        public IEnumerator GetEnumerator() { return m_children.ToArray().GetEnumerator(); }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -48,7 +46,7 @@ namespace UnityEngine
             get { return m_parent != null ? Vector3.Scale(m_parent.lossyScale, m_localScale) : m_localScale; }
         }
 
-        public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
+        public Vector3 forward { get { return rotation * Vector3.forward; } }
         public Vector3 right { get { return rotation * Vector3.right; } }
         public Vector3 up { get { return rotation * Vector3.up; } }
 
@@ -56,7 +54,6 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-        public Vector3 InverseTransformVector(Vector3 v) { return worldToLocalMatrix.MultiplyVector(v); }
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
@@ -112,8 +109,6 @@ namespace UnityEngine
                 if (t == p) return true;
             return false;
         }
-
-        public Transform root { get { return m_parent != null ? m_parent.root : this; } }
 
         /// A Canvas or UI graphic turns its object's Transform into a RectTransform.
         internal void MakeRect()

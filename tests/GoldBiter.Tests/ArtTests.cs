@@ -38,17 +38,17 @@ namespace GoldBiter.Tests
                 Assert.NotNull(root.transform.Find("node3"));
                 Transform c = root.transform.Find("cabinet"), door = root.transform.Find("cabinet/door");
                 Near(new Vector3(-1, 2, 3), c.localPosition);
-                Assert.True(Quaternion.Angle(new Quaternion(0, -0.7071068f, 0, 0.7071068f), c.localRotation) < 0.1f);
+                Assert.True(Host.Angle(new Quaternion(0, -0.7071068f, 0, 0.7071068f), c.localRotation) < 0.1f);
                 Near(new Vector3(2, 2, 2), c.localScale);
                 Near(new Vector3(-0.25f, 0.5f, -1), door.localPosition);
-                Assert.True(Quaternion.Angle(new Quaternion(0, 0, -0.7071068f, 0.7071068f), door.localRotation) < 0.1f);
+                Assert.True(Host.Angle(new Quaternion(0, 0, -0.7071068f, 0.7071068f), door.localRotation) < 0.1f);
                 Near(new Vector3(3, 1, 1), door.localScale);
 
                 Mesh m = c.GetComponent<MeshFilter>().sharedMesh;
                 Near(new Vector3(-1.5f, 0, 0), m.bounds.min);
                 Near(new Vector3(-0.5f, 1, 2), m.bounds.max);
                 Near(new Vector3(-1, 0, 0), m.normals[0]);
-                Assert.Equal(new Vector2(0.25f, 0.75f).ToString(), m.uv[0].ToString());
+                Assert.True(m.uv[0].x == 0.25f && m.uv[0].y == 0.75f);
                 Assert.Equal(new[] { 2, 1, 0 }, m.GetTriangles(0));
                 Texture tex = c.GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
                 Assert.Equal((16, 8), (tex.width, tex.height));

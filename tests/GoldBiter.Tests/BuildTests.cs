@@ -119,7 +119,7 @@ namespace GoldBiter.Tests
                 Transform t = ship.transform.Find(GoldBiterMachine.PrefabName);
                 Assert.NotNull(t);
                 Assert.Equal(new Vector3(1f, 0f, 2f), t.localPosition);
-                Assert.True(Quaternion.Angle(Quaternion.Euler(0f, 45f, 0f), t.localRotation) < 0.01f);
+                Assert.True(Host.Angle(Quaternion.Euler(0f, 45f, 0f), t.localRotation) < 0.01f);
                 Assert.NotNull(t.GetComponent<GoldBiterMachine>());
                 ZNetView view = t.GetComponent<ZNetView>();
                 Assert.True(view.IsValid() && view.m_persistent);

@@ -107,6 +107,13 @@ namespace GoldBiter.Tests
 
         public static int Coins() { return Player.GetInventory().CountItems("$item_coins"); }
 
+        /// Degrees between two rotations.
+        public static float Angle(Quaternion a, Quaternion b)
+        {
+            float dot = Math.Min(1f, Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w));
+            return (float)(Math.Acos(dot) * 2.0 * 180.0 / Math.PI);
+        }
+
         public static (int, string) Http(string method, string path, string body = null)
         {
             var request = new HttpRequestMessage(new HttpMethod(method), "http://127.0.0.1:" + Port + path);

@@ -43,7 +43,7 @@ namespace GoldBiter.Tests
             Assert.Equal(1, Occurrences(Host.Since(mark), Miss));
             int[] faces = { 4, 5, 1 };
             for (int i = 0; i < 3; i++)
-                Assert.True(Quaternion.Angle(Quaternion.Euler(faces[i] * 60f, 0f, 90f), m.transform.Find("reel_" + i).localRotation) < 0.1f);
+                Assert.True(Host.Angle(Quaternion.Euler(faces[i] * 60f, 0f, 90f), m.transform.Find("reel_" + i).localRotation) < 0.1f);
             Assert.Equal(pot + 5, GoldBiterLedger.PotOf(m.MachineType));
             Assert.StartsWith("JACKPOT  " + (pot + 5), Sign(m));
             Assert.Contains("Jackpot " + (pot + 5), hover.GetComponentInParent<Hoverable>().GetHoverText());

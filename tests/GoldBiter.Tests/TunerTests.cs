@@ -102,7 +102,7 @@ namespace GoldBiter.Tests
             JObject on = State();
             foreach (string key in keys) Assert.Equal(1, (int)on[key]);
             Assert.Equal(-pull, (float)on["pull"], 1e-3f);
-            Assert.Equal(55f, Quaternion.Angle(Quaternion.identity, lever.localRotation), 0.1f);
+            Assert.Equal(55f, Host.Angle(Quaternion.identity, lever.localRotation), 0.1f);
             Assert.True(machine.transform.Find("chest_mark").gameObject.activeSelf);
             Assert.True(Shown("grenade_mark") && Shown("fish_mark"));
 
@@ -111,7 +111,7 @@ namespace GoldBiter.Tests
             JObject off = State();
             foreach (string key in keys) Assert.Equal(0, (int)off[key]);
             Assert.Equal(pull, (float)off["pull"], 1e-3f);
-            Assert.Equal(0f, Quaternion.Angle(Quaternion.identity, lever.localRotation), 0.1f);
+            Assert.Equal(0f, Host.Angle(Quaternion.identity, lever.localRotation), 0.1f);
             Assert.False(Shown("chest_mark") || Shown("grenade_mark") || Shown("fish_mark"));
             Host.Clear();
         }
