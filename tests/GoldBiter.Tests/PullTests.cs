@@ -50,6 +50,27 @@ namespace GoldBiter.Tests
         }
 
         [Fact]
+        public void TheLeverThrowsAndAPairOfMatchingReelsLightsAtTheGlowSetting()
+        {
+            Host.Clear();
+            GoldBiterMachine m = Host.Build();
+            Transform lever = m.transform.Find("ph_lever_slot");
+            Random.InitState(5); // rolls a miss showing 1, 1, 3
+            Pull();
+            Host.Seconds(0.15f);
+            Assert.True(Host.Angle(Quaternion.Euler(-55f, 0f, 0f), lever.localRotation) < 10f);
+            Host.Seconds(2.3f);
+            Assert.True(Host.Angle(Quaternion.identity, lever.localRotation) < 0.1f);
+            for (int i = 0; i < 3; i++)
+            {
+                Light glow = m.transform.Find("reel_" + i + "/match_glow")?.GetComponent<Light>();
+                Assert.Equal(i < 2, glow != null && glow.enabled);
+                if (i < 2) Assert.Equal(8f * GoldBiterTune.Glow, glow.intensity, 3);
+            }
+            Host.Seconds(1.2f);
+        }
+
+        [Fact]
         public void APullIsRefusedWithoutTakingCoinsWhenThePackIsShortOrTheReelsTurn()
         {
             Host.Clear();
