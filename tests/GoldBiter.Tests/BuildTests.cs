@@ -13,10 +13,8 @@ namespace GoldBiter.Tests
 
         private static int Machines()
         {
-            return Object.FindObjectsByType<GoldBiterMachine>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Length;
+            return Host.All<GoldBiterMachine>().Length;
         }
-
-        private static int Occurrences(string text, string part) { return text.Split(part).Length - 1; }
 
         [Fact]
         public void TheUpdateRetriesUntilTheHammerHasATableThenRegistersThePieceOnce()
@@ -36,7 +34,7 @@ namespace GoldBiter.Tests
             Host.Seconds(0.1f);
             PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
             Assert.Single(table.m_pieces, go => go.GetComponent<Piece>().m_name == GoldBiterMachine.DisplayName);
-            Assert.Equal(1, Occurrences(Host.Log, GoldBiterMachine.DisplayName + " is on the Hammer."));
+            Assert.Equal(1, Host.Occurrences(Host.Log, GoldBiterMachine.DisplayName + " is on the Hammer."));
         }
 
         [Fact]
@@ -89,7 +87,7 @@ namespace GoldBiter.Tests
                 Host.Seconds(1f);
                 Assert.False(Host.Player.PlacePiece(piece, new Vector3(0f, 0f, 3f), Quaternion.identity));
                 Engine.Frame(1f / 30f);
-                Assert.Equal(2, Occurrences(Host.Since(mark), "[Center] That machine only stands in the harbor."));
+                Assert.Equal(2, Host.Occurrences(Host.Since(mark), "[Center] That machine only stands in the harbor."));
                 Assert.Equal(0, Machines());
                 Assert.Equal(new[] { 500, 20, 5, 2 }, new[] { Count("coins"), Count("finewood"), Count("bronze"), Count("surtlingcore") });
 

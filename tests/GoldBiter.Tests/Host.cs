@@ -79,20 +79,20 @@ namespace GoldBiter.Tests
             Vector3 at = Player.transform.position + Player.transform.forward * 3f;
             Assert.True(Player.PlacePiece(piece, at, Player.transform.rotation));
             Engine.Frame(1f / 30f);
-            GoldBiterMachine[] all = Object.FindObjectsByType<GoldBiterMachine>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
+            GoldBiterMachine[] all = All<GoldBiterMachine>();
             return all[all.Length - 1];
         }
 
         /// Clears what earlier tests left in the world and gives the player the boot's pack, at the origin.
         public static void Clear()
         {
-            foreach (GoldBiterMachine m in Object.FindObjectsByType<GoldBiterMachine>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+            foreach (GoldBiterMachine m in All<GoldBiterMachine>())
                 Object.Destroy(m.gameObject);
-            foreach (GoldBiterLootHold h in Object.FindObjectsByType<GoldBiterLootHold>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+            foreach (GoldBiterLootHold h in All<GoldBiterLootHold>())
                 Object.Destroy(h.gameObject);
-            foreach (GoldBiterFishHeckle f in Object.FindObjectsByType<GoldBiterFishHeckle>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+            foreach (GoldBiterFishHeckle f in All<GoldBiterFishHeckle>())
                 Object.Destroy(f.gameObject);
-            foreach (GoldBiterBombFuse b in Object.FindObjectsByType<GoldBiterBombFuse>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+            foreach (GoldBiterBombFuse b in All<GoldBiterBombFuse>())
                 Object.Destroy(b.gameObject);
             Player.transform.position = Vector3.zero;
             Player.transform.rotation = Quaternion.identity;
@@ -104,6 +104,14 @@ namespace GoldBiter.Tests
             pack.AddItem(ObjectDB.instance.GetItemPrefab("SurtlingCore"), 2);
             Engine.Frame(1f / 30f);
         }
+
+        /// The live objects that carry a T.
+        public static T[] All<T>() where T : Object
+        {
+            return Object.FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
+        }
+
+        public static int Occurrences(string text, string part) { return text.Split(part).Length - 1; }
 
         public static int Coins() { return Player.GetInventory().CountItems("$item_coins"); }
 

@@ -15,7 +15,7 @@ namespace GoldBiter.Tests
 
         private static int Rockets()
         {
-            return Object.FindObjectsByType<Projectile>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Length;
+            return Host.All<Projectile>().Length;
         }
 
         [Fact]
@@ -24,7 +24,7 @@ namespace GoldBiter.Tests
             Host.Clear();
             GoldBiterMachine machine = Host.Build();
             Assert.True(GoldBiterCrate.Spawn(machine, "Coins", 7));
-            GoldBiterLootHold pile = Object.FindObjectsByType<GoldBiterLootHold>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Single();
+            GoldBiterLootHold pile = Host.All<GoldBiterLootHold>().Single();
             Assert.Equal(machine.Mouth(), pile.transform.position);
             Host.Seconds(0.6f);
             Assert.Equal(machine.Landing(), pile.transform.position);
@@ -63,7 +63,7 @@ namespace GoldBiter.Tests
         {
             Host.Clear();
             Assert.False(GoldBiterCrate.Spawn(Host.Build(), "NoSuchPrize", 3));
-            Assert.Empty(Object.FindObjectsByType<GoldBiterLootHold>(FindObjectsInactive.Exclude, FindObjectsSortMode.None));
+            Assert.Empty(Host.All<GoldBiterLootHold>());
 
             Inventory pack = Host.Player.GetInventory();
             Assert.True(GoldBiterCrate.Pocket(Host.Player, "Iron", 5));

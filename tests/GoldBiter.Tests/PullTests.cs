@@ -21,13 +21,6 @@ namespace GoldBiter.Tests
 
         private static string Sign(GoldBiterMachine m) { return m.transform.Find("slot_sign/label/text").GetComponent<Text>().text; }
 
-        private static int Occurrences(string text, string part) { return text.Split(part).Length - 1; }
-
-        private static T[] All<T>() where T : Object
-        {
-            return Object.FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-        }
-
         [Fact]
         public void APullTakes25SpinsSettlesOnTheRolledFacesAndFeedsTheJackpot()
         {
@@ -40,7 +33,7 @@ namespace GoldBiter.Tests
             Assert.Equal(425, Host.Coins());
             Host.Seconds(3.7f);
 
-            Assert.Equal(1, Occurrences(Host.Since(mark), Miss));
+            Assert.Equal(1, Host.Occurrences(Host.Since(mark), Miss));
             int[] faces = { 4, 5, 1 };
             for (int i = 0; i < 3; i++)
                 Assert.True(Host.Angle(Quaternion.Euler(faces[i] * 60f, 0f, 90f), m.transform.Find("reel_" + i).localRotation) < 0.1f);
@@ -92,7 +85,7 @@ namespace GoldBiter.Tests
             Assert.Contains("The reels are still turning.", m.GetHoverText());
             Assert.Equal(0, Host.Coins());
             Host.Seconds(3f);
-            Assert.Equal(1, Occurrences(Host.Since(mark), Miss));
+            Assert.Equal(1, Host.Occurrences(Host.Since(mark), Miss));
         }
 
         [Fact]
@@ -107,7 +100,7 @@ namespace GoldBiter.Tests
             Host.Seconds(3.7f);
 
             Assert.Contains("[Center] Jackpot. " + won + " coins.", Host.Since(mark));
-            GoldBiterLootHold box = Assert.Single(All<GoldBiterLootHold>());
+            GoldBiterLootHold box = Assert.Single(Host.All<GoldBiterLootHold>());
             Assert.Equal("Coins", box.Prize);
             Assert.Equal(won, box.Amount);
             Assert.Equal(100, GoldBiterLedger.PotOf(m.MachineType));
@@ -152,21 +145,21 @@ namespace GoldBiter.Tests
                 int mark = Host.Mark;
                 Pull();
                 Host.Seconds(3.7f);
-                Assert.Empty(All<GoldBiterFishHeckle>());
+                Assert.Empty(Host.All<GoldBiterFishHeckle>());
 
                 Pull();
                 Host.Seconds(3.7f);
                 Assert.Contains("[Center] The reels don't line up. A fish has opinions.", Host.Since(mark));
-                GoldBiterFishHeckle fish = Assert.Single(All<GoldBiterFishHeckle>());
+                GoldBiterFishHeckle fish = Assert.Single(Host.All<GoldBiterFishHeckle>());
                 Host.Seconds(2f);
                 Assert.True(Vector3.Distance(GoldBiterTune.FishSpot(m), fish.transform.position) < 0.15f);
 
                 // The fish cleared the streak: the next miss brings none.
                 Pull();
                 Host.Seconds(3.7f);
-                Assert.Single(All<GoldBiterFishHeckle>());
+                Assert.Single(Host.All<GoldBiterFishHeckle>());
                 Host.Seconds(120f);
-                Assert.Empty(All<GoldBiterFishHeckle>());
+                Assert.Empty(Host.All<GoldBiterFishHeckle>());
 
                 string[] said = Host.Since(mark).Split('\n').Where(l => l.StartsWith("Perch: \"")).ToArray();
                 Assert.Single(said);

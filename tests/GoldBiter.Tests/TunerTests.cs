@@ -27,7 +27,7 @@ namespace GoldBiter.Tests
 
         private static bool Shown(string name)
         {
-            return Object.FindObjectsByType<Transform>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Any(t => t.name == name);
+            return Host.All<Transform>().Any(t => t.name == name);
         }
 
         [Fact]
@@ -135,9 +135,9 @@ namespace GoldBiter.Tests
                 Post("/toggle", act);
                 Assert.Contains(seen, Host.Since(mark));
             }
-            Assert.Equal(2, Object.FindObjectsByType<GoldBiterBombFuse>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Length);
-            Assert.Single(Object.FindObjectsByType<GoldBiterFishHeckle>(FindObjectsInactive.Exclude, FindObjectsSortMode.None));
-            Assert.Single(Object.FindObjectsByType<GoldBiterLootHold>(FindObjectsInactive.Exclude, FindObjectsSortMode.None));
+            Assert.Equal(2, Host.All<GoldBiterBombFuse>().Length);
+            Assert.Single(Host.All<GoldBiterFishHeckle>());
+            Assert.Single(Host.All<GoldBiterLootHold>());
             Host.Clear();
             health.SetValue(Host.Player, hp);
         }

@@ -16,12 +16,12 @@ namespace GoldBiter.Tests
 
         private static GoldBiterBombFuse Grenade()
         {
-            return Object.FindObjectsByType<GoldBiterBombFuse>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).SingleOrDefault();
+            return Host.All<GoldBiterBombFuse>().SingleOrDefault();
         }
 
         private static GameObject[] Named(string prefix)
         {
-            return Object.FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
+            return Host.All<GameObject>()
                 .Where(g => g.name.StartsWith(prefix)).ToArray();
         }
 
