@@ -12,7 +12,6 @@ namespace Jotunn.Entities
         }
 
         public GameObject PiecePrefab { get; }
-        public Piece Piece => PiecePrefab != null ? PiecePrefab.GetComponent<Piece>() : null;
     }
 
     public class CustomItem
@@ -23,6 +22,5 @@ namespace Jotunn.Entities
         }
 
         public GameObject ItemPrefab { get; }
-        public ItemDrop ItemDrop => ItemPrefab != null ? ItemPrefab.GetComponent<ItemDrop>() : null;
     }
 }

@@ -14,7 +14,7 @@ namespace Jotunn.Managers
             GameObject prefab = customItem?.ItemPrefab;
             ObjectDB db = ObjectDB.instance;
             if (prefab == null || db == null) return false;
-            if (db.m_items.Exists(i => i != null && i.name == prefab.name)) return false;
+            if (db.GetItemPrefab(prefab.name) != null) return false;
             db.m_items.Add(prefab);
             PrefabManager.Instance.AddPrefab(prefab);
             return true;

@@ -12,31 +12,23 @@ namespace Jotunn.Managers
         public static PieceManager Instance => s_instance;
 
         private readonly Dictionary<string, Piece.PieceCategory> m_categories = new Dictionary<string, Piece.PieceCategory>();
-        private readonly List<CustomPiece> m_pieces = new List<CustomPiece>();
 
         public Piece.PieceCategory AddPieceCategory(string name)
         {
-            lock (m_categories)
-            {
-                if (!m_categories.TryGetValue(name, out Piece.PieceCategory category))
-                    m_categories[name] = category = (Piece.PieceCategory)(200 + m_categories.Count);
-                return category;
-            }
+            if (!m_categories.TryGetValue(name, out Piece.PieceCategory category))
+                m_categories[name] = category = (Piece.PieceCategory)(200 + m_categories.Count);
+            return category;
         }
 
         public void AddPiece(CustomPiece customPiece)
         {
-            if (customPiece == null || customPiece.PiecePrefab == null) return;
-            if (m_pieces.Exists(p => p.PiecePrefab == customPiece.PiecePrefab)) return;
-            m_pieces.Add(customPiece);
-            PrefabManager.Instance.AddPrefab(customPiece.PiecePrefab);
+            if (customPiece != null) PrefabManager.Instance.AddPrefab(customPiece.PiecePrefab);
         }
 
         public void RegisterPieceInPieceTable(GameObject prefab, string pieceTable, string category = null)
         {
             if (prefab == null) throw new ArgumentNullException(nameof(prefab));
             PieceTable table = FindTable(pieceTable) ?? throw new Exception("Could not find PieceTable " + pieceTable);
-            if (table.m_pieces == null) table.m_pieces = new List<GameObject>();
             if (!table.m_pieces.Contains(prefab)) table.m_pieces.Add(prefab);
             if (category == null) return;
             var piece = prefab.GetComponent<Piece>();

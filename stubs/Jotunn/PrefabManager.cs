@@ -21,14 +21,13 @@ namespace Jotunn.Managers
         public GameObject GetPrefab(string name)
         {
             if (name == null) return null;
-            lock (m_prefabs)
-                return m_prefabs.TryGetValue(name, out GameObject prefab) && prefab != null ? prefab : null;
+            return m_prefabs.TryGetValue(name, out GameObject prefab) && prefab != null ? prefab : null;
         }
 
         internal void AddPrefab(GameObject prefab)
         {
             if (prefab == null) return;
-            lock (m_prefabs) m_prefabs[prefab.name] = prefab;
+            m_prefabs[prefab.name] = prefab;
         }
     }
 }

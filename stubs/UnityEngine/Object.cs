@@ -47,31 +47,25 @@ namespace UnityEngine
         }
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T Instantiate<T>(T original) where T : Object { return Clone(original, null, false); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return Clone(original, parent, false); }
+        public static T Instantiate<T>(T original) where T : Object { return Clone(original, null, false, null); }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object { return Clone(original, parent, false, null); }
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
-            return Clone(original, parent, worldPositionStays);
+            return Clone(original, parent, worldPositionStays, null);
         }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            GameObject copy = Cloner.Copy(source, null, false, go => { go.transform.position = position; go.transform.rotation = rotation; });
-            return Pick(original, source, copy);
+            return Clone(original, null, false, go => { go.transform.position = position; go.transform.rotation = rotation; });
         }
 
-        private static T Clone<T>(T original, Transform parent, bool stays) where T : Object
+        /// Copies the object's hierarchy; for a component, returns the same component on the copy.
+        private static T Clone<T>(T original, Transform parent, bool stays, Action<GameObject> place) where T : Object
         {
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            return Pick(original, source, Cloner.Copy(source, parent, stays, null));
-        }
-
-        private static T Pick<T>(T original, GameObject source, GameObject copy) where T : Object
-        {
+            GameObject copy = Cloner.Copy(source, parent, stays, place);
             if (original is GameObject) return copy as T;
-            int index = source.m_components.IndexOf(original as Component);
-            return copy.m_components[index] as T;
+            return copy.m_components[source.m_components.IndexOf(original as Component)] as T;
         }
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object

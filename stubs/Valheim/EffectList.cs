@@ -1,6 +1,5 @@
 // Stand-in for Valheim's EffectList: the effect prefabs something plays.
 using System;
-using UnityEngine;
 
 [Serializable]
 public class EffectList
@@ -8,9 +7,5 @@ public class EffectList
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
     [Serializable]
-    public class EffectData
-    {
-        public GameObject m_prefab;
-        public bool m_enabled = true;
-    }
+    public class EffectData { }
 }

@@ -13,20 +13,14 @@ public class HitData
     public float GetTotalDamage()
     {
         DamageTypes d = m_damage;
-        return d.m_damage + d.m_blunt + d.m_slash + d.m_pierce + d.m_fire + d.m_frost + d.m_lightning + d.m_poison + d.m_spirit;
+        return d.m_blunt + d.m_lightning + d.m_poison;
     }
 
     [Serializable]
     public struct DamageTypes
     {
-        public float m_damage;
         public float m_blunt;
-        public float m_slash;
-        public float m_pierce;
-        public float m_fire;
-        public float m_frost;
         public float m_lightning;
         public float m_poison;
-        public float m_spirit;
     }
 }
