@@ -15,7 +15,7 @@ namespace UnityEngine
         public Vector3[] vertices { get { return (Vector3[])m_vertices.Clone(); } set { m_vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public Vector3[] normals { get; set; }
         public Vector2[] uv { get; set; }
-        public Bounds bounds { get { return m_bounds; } set { m_bounds = value; } }
+        public Bounds bounds { get { return m_bounds; } }
         public int subMeshCount
         {
             get { return m_triangles.Count; }
@@ -26,7 +26,6 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> inNormals) { normals = inNormals.ToArray(); }
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
         public void SetTriangles(int[] triangles, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); m_triangles[submesh] = (int[])triangles.Clone(); }
-        public int[] GetTriangles(int submesh) { return (int[])m_triangles[submesh].Clone(); }
 
         public void RecalculateBounds()
         {
@@ -170,8 +169,8 @@ namespace UnityEngine
 
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return m_values.TryGetValue("_MainTex", out object t) ? t as Texture : null; } set { m_values["_MainTex"] = value; } }
-        /// Every shader here has a colour, a main texture and an emission colour.
-        public bool HasProperty(string name) { return shader != null && (name == "_Color" || name == "_MainTex" || name == "_EmissionColor"); }
+        /// Nothing is drawn, so any shader reports every property as present.
+        public bool HasProperty(string name) { return shader != null; }
         public void SetColor(string name, Color value) { m_values[name] = value; }
         public Color GetColor(string name) { return m_values.TryGetValue(name, out object c) ? (Color)c : Color.black; }
         public void SetTexture(string name, Texture value) { m_values[name] = value; }
@@ -318,8 +317,8 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum IndexFormat { UInt32 = 1 }
 }
 
 namespace UnityEngine.UI
@@ -343,6 +342,6 @@ namespace UnityEngine.UI
         public VerticalWrapMode verticalOverflow { get; set; }
     }
 
-    public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
-    public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
+    public enum HorizontalWrapMode { Wrap = 0 }
+    public enum VerticalWrapMode { Overflow = 1 }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Valheim's EffectList: the effect prefabs something plays.
+// Stand-in for Valheim's EffectList: a list of effect entries; nothing is played here, so an entry holds nothing.
 using System;
 
 [Serializable]

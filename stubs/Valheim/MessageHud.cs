@@ -1,5 +1,5 @@
 // Stand-in for Valheim's MessageHud: only the message kinds Player.Message takes.
 public static class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 }

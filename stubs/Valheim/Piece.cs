@@ -24,5 +24,6 @@ public class Piece : MonoBehaviour
         public bool m_recover = true;
     }
 
-    public enum PieceCategory { Misc = 0, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, All = 100 }
+    /// Only custom categories, numbered from 200 by the Jotunn replacement, are used here.
+    public enum PieceCategory { }
 }

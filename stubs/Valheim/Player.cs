@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class Player : Humanoid
 {
-    private const float m_maxInteractDistance = 5f;
+    private const float MaxInteractDistance = 5f;
     private static readonly List<Player> s_players = new List<Player>();
     private static long s_nextPlayerID = 1000001;
 
@@ -77,7 +77,7 @@ public class Player : Humanoid
         if (m_eye == null) return;
         Vector3 origin = m_eye.position;
         Vector3 dir = m_eye.forward;
-        float best = m_maxInteractDistance;
+        float best = MaxInteractDistance;
         foreach (BoxCollider box in UnityEngine.Object.FindObjectsByType<BoxCollider>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
         {
             if (box == null || !box.enabled || !box.gameObject.activeInHierarchy) continue;

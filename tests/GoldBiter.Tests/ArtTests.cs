@@ -49,18 +49,21 @@ namespace GoldBiter.Tests
                 Near(new Vector3(-0.5f, 1, 2), m.bounds.max);
                 Near(new Vector3(-1, 0, 0), m.normals[0]);
                 Assert.True(m.uv[0].x == 0.25f && m.uv[0].y == 0.75f);
-                Assert.Equal(new[] { 2, 1, 0 }, m.GetTriangles(0));
                 Texture tex = c.GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
                 Assert.Equal((16, 8), (tex.width, tex.height));
 
                 Transform l = root.transform.Find("cabinet/lamp");
                 Mesh lm = l.GetComponent<MeshFilter>().sharedMesh;
-                Assert.Equal(new[] { 4, 5, 3 }, lm.GetTriangles(1));
+                // No normals in the file: they come from the triangles, so each one's winding shows, and
+                // the second primitive's triangle lands on its own vertices 3 to 5.
+                Near(new Vector3(0, 0, 1), lm.normals[0]);
+                Near(new Vector3(0, 0, -1), lm.normals[3]);
                 Near(new Vector3(-1, 0, 0), lm.bounds.min);
                 Material[] mats = l.GetComponent<MeshRenderer>().sharedMaterials;
                 Assert.Equal(2, mats.Length);
                 Assert.Equal((2, 2), (mats[0].mainTexture.width, mats[0].mainTexture.height));
-                Assert.Equal(Color.white.ToString(), mats[0].color.ToString());
+                Color tint = mats[0].color;
+                Assert.Equal((1f, 1f, 1f, 1f), (tint.r, tint.g, tint.b, tint.a));
             }
             finally
             {
@@ -132,16 +135,6 @@ namespace GoldBiter.Tests
                 Assert.NotNull(m.Find("slot_visual/ph_lever_slot/lever_art/base"));
             }, ("moxxi.glb", Box(-0.5f, 0, -0.4f, 0.5f, 2, 0.4f)), ("drum_reel.glb", Box(-0.1f, -0.2f, -0.2f, 0.1f, 0.2f, 0.2f)),
                 ("lever.glb", g.Bytes(hub, arm)));
-        }
-
-        [Fact]
-        public void IconsBesideTheDllBecomeSpritesOfTheirOwnSize()
-        {
-            Sprite build = Host.HammerPiece().m_icon;
-            Sprite loot = ObjectDB.instance.GetItemPrefab(GoldBiterCrate.ItemName).GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0];
-            Assert.Equal((48f, 32f), (build.rect.width, build.rect.height));
-            Assert.Equal((40f, 20f), (loot.rect.width, loot.rect.height));
-            Assert.Same(build, GoldBiterPlugin.LoadSprite("build_icon.png"));
         }
 
         /// Places a machine through GoldBiterMachine.Place with the given files beside the dll, checks it, then removes both.

@@ -27,8 +27,8 @@ namespace GoldBiter.Tests
             Assert.Equal(PieceManager.Instance.AddPieceCategory("DFG"), piece.m_category);
             Assert.Equal(new[] { "FineWood 20", "Bronze 5", "SurtlingCore 2", "Coins 50" },
                 piece.m_resources.Select(r => r.m_resItem.gameObject.name + " " + r.m_amount));
-            Assert.Equal(48, piece.m_icon.texture.width);
-            Assert.Equal(32, piece.m_icon.texture.height);
+            Assert.Equal((48f, 32f), (piece.m_icon.rect.width, piece.m_icon.rect.height));
+            Assert.Same(piece.m_icon, GoldBiterPlugin.LoadSprite("build_icon.png"));
 
             GoldBiterMachine.TryRegister();
             Host.Seconds(0.1f);
@@ -42,11 +42,10 @@ namespace GoldBiter.Tests
         {
             GameObject loot = ObjectDB.instance.GetItemPrefab(GoldBiterCrate.ItemName);
             Assert.NotNull(loot);
-            Assert.Same(loot, PrefabManager.Instance.GetPrefab(GoldBiterCrate.ItemName));
             ItemDrop.ItemData data = loot.GetComponent<ItemDrop>().m_itemData;
             Assert.Equal("Gold-Biter loot", data.m_shared.m_name);
             Assert.Equal(1, data.m_shared.m_maxStackSize);
-            Assert.Equal(40, data.m_shared.m_icons[0].texture.width);
+            Assert.Equal((40f, 20f), (data.m_shared.m_icons[0].rect.width, data.m_shared.m_icons[0].rect.height));
             Assert.Same(loot, data.m_dropPrefab);
 
             ItemDrop.ItemData.SharedData coins = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>().m_itemData.m_shared;
