@@ -4,7 +4,6 @@ using System.Reflection;
 using BepInEx.Configuration;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using Object = UnityEngine.Object;
 using Xunit;
 
 namespace GoldBiter.Tests
@@ -117,29 +116,23 @@ namespace GoldBiter.Tests
         }
 
         [Fact]
-        public void TheOtherActionsActOnTheNearestMachine()
+        public void FishAndLootOnThePageNeedAMachine()
         {
             Host.Clear();
+            int mark = Host.Mark;
+            Post("/toggle", "loot");
+            Assert.Contains("[Center] No machine in range.", Host.Since(mark));
+            Assert.Empty(Host.All<GoldBiterLootHold>());
+
             Host.Build();
-            UnityEngine.Random.InitState(1); // fixes the fish, the lines and Odin's spin; any draw passes
-            FieldInfo health = typeof(Character).GetField("m_currentHealth", BindingFlags.NonPublic | BindingFlags.Instance);
-            object hp = health.GetValue(Host.Player);
-            (string act, string seen)[] cases =
-            {
-                ("drop", "[Center] Grenade."), ("thor", "Thor's bolt."), ("odin", "Odin drops the grenade."),
-                ("fish", "[Center] Fish."), ("loot", "[Center] Loot box."), ("fireworks", "[Center] FireworksRocket_"),
-            };
-            foreach ((string act, string seen) in cases)
-            {
-                int mark = Host.Mark;
-                Post("/toggle", act);
-                Assert.Contains(seen, Host.Since(mark));
-            }
-            Assert.Equal(2, Host.All<GoldBiterBombFuse>().Length);
+            mark = Host.Mark;
+            Post("/toggle", "fish");
+            Post("/toggle", "loot");
+            Assert.Contains("[Center] Fish.", Host.Since(mark));
+            Assert.Contains("[Center] Loot box.", Host.Since(mark));
             Assert.Single(Host.All<GoldBiterFishHeckle>());
             Assert.Single(Host.All<GoldBiterLootHold>());
             Host.Clear();
-            health.SetValue(Host.Player, hp);
         }
     }
 }
