@@ -48,7 +48,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return drop;
     }
 
-    private static string Localize(string text)
+    internal static string Localize(string text)
     {
         return Localization.instance != null ? Localization.instance.Localize(text) : text;
     }

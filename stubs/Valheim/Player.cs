@@ -56,8 +56,7 @@ public class Player : Humanoid
             string name = req.m_resItem.m_itemData.m_shared.m_name;
             if (m_inventory.CountItems(name) < req.m_amount)
             {
-                string word = Localization.instance != null ? Localization.instance.Localize(name) : name;
-                Message(MessageHud.MessageType.Center, "Missing requirements: " + word);
+                Message(MessageHud.MessageType.Center, "Missing requirements: " + ItemDrop.Localize(name));
                 return false;
             }
         }
