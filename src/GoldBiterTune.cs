@@ -649,7 +649,8 @@ namespace GoldBiter
         {
             if (token == null || token.Type == JTokenType.Null) return fallback;
             float v;
-            return float.TryParse(token.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : fallback;
+            return float.TryParse(Convert.ToString((token as JValue)?.Value, CultureInfo.InvariantCulture),
+                NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : fallback;
         }
 
         public static void Refresh()
@@ -748,7 +749,8 @@ namespace GoldBiter
             // only the keys it edits.
             if (entry == null || token == null || token.Type == JTokenType.Null) return;
             float value;
-            if (float.TryParse(token.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+            if (float.TryParse(Convert.ToString((token as JValue)?.Value, CultureInfo.InvariantCulture),
+                    NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 entry.Value = value;
         }
 
@@ -758,7 +760,8 @@ namespace GoldBiter
             // The value is parsed as a float and then rounded, so "9.6" becomes 10.
             // Mathf.RoundToInt rounds a half to the even number, so 2.5 becomes 2.
             float value;
-            if (float.TryParse(token.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+            if (float.TryParse(Convert.ToString((token as JValue)?.Value, CultureInfo.InvariantCulture),
+                    NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 entry.Value = Mathf.RoundToInt(value);
         }
 

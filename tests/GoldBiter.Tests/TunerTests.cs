@@ -33,39 +33,50 @@ namespace GoldBiter.Tests
         public void ApplyRelaysTheStandingMachineStateShowsItAndSaveWritesWhatAFreshConfigReads()
         {
             Host.Clear();
-            GoldBiterMachine machine = Host.Build();
-            Transform sign = machine.transform.Find("slot_sign");
-            float signY = sign.localPosition.y;
-            Host.Seconds(1.1f);
-            JObject before = State();
-            Assert.Equal(1, (int)before["loaded"]);
-            float size = (float)before["machine"];
+            // On a comma-decimal locale the page's numbers still read as numbers.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator = ",";
+            try
+            {
+                GoldBiterMachine machine = Host.Build();
+                Transform sign = machine.transform.Find("slot_sign");
+                float signY = sign.localPosition.y;
+                Host.Seconds(1.1f);
+                JObject before = State();
+                Assert.Equal(1, (int)before["loaded"]);
+                float size = (float)before["machine"];
 
-            Post("/apply", "{\"machine\":" + (size + 0.5f).ToString(CultureInfo.InvariantCulture)
-                + ",\"drumtype\":\"eikthyr\",\"gap\":0.33,\"scale\":0.5}");
-            // Without art the plain cabinet's box tops out at 1.7 m; the sign rides it plus the 0.17 m hang-off, both scaled.
-            Assert.Equal(signY + (1.7f + 0.17f) * 0.5f, sign.localPosition.y, 1e-3f);
-            JObject after = State();
-            Assert.Equal(size + 0.5f, (float)after["machine"], 1e-3f);
-            Assert.Equal(0.33f, (float)after["drums"]["eikthyr"]["gap"], 1e-3f);
-            Assert.Equal(0.5f, (float)after["drums"]["eikthyr"]["scale"], 1e-3f);
-            Assert.Equal(before["drums"]["moxxi"].ToString(), after["drums"]["moxxi"].ToString());
-            Assert.Equal((float)before["gap"], (float)after["gap"], 1e-3f);
+                Post("/apply", "{\"machine\":" + (size + 0.5f).ToString(CultureInfo.InvariantCulture)
+                    + ",\"drumtype\":\"eikthyr\",\"gap\":0.33,\"scale\":0.5}");
+                // Without art the plain cabinet's box tops out at 1.7 m; the sign rides it plus the 0.17 m hang-off, both scaled.
+                Assert.Equal(signY + (1.7f + 0.17f) * 0.5f, sign.localPosition.y, 1e-3f);
+                JObject after = State();
+                Assert.Equal(size + 0.5f, (float)after["machine"], 1e-3f);
+                Assert.Equal(0.33f, (float)after["drums"]["eikthyr"]["gap"], 1e-3f);
+                Assert.Equal(0.5f, (float)after["drums"]["eikthyr"]["scale"], 1e-3f);
+                Assert.Equal(before["drums"]["moxxi"].ToString(), after["drums"]["moxxi"].ToString());
+                Assert.Equal((float)before["gap"], (float)after["gap"], 1e-3f);
 
-            Post("/save");
-            var fresh = new ConfigFile(Host.ConfigFile, false);
-            Assert.Equal(size + 0.5f, fresh.Bind("Reels", "Machine", 1.25f, "").Value, 1e-3f);
-            JObject poses = JObject.Parse(fresh.Bind("Reels", "DrumPoses", "", "").Value);
-            Assert.Equal(0.33f, (float)poses["eikthyr"]["gap"], 1e-3f);
+                Post("/save");
+                var fresh = new ConfigFile(Host.ConfigFile, false);
+                Assert.Equal(size + 0.5f, fresh.Bind("Reels", "Machine", 1.25f, "").Value, 1e-3f);
+                JObject poses = JObject.Parse(fresh.Bind("Reels", "DrumPoses", "", "").Value);
+                Assert.Equal(0.33f, (float)poses["eikthyr"]["gap"], 1e-3f);
 
-            // Restore: the old size through the route, the empty pose table directly, then save.
-            Post("/apply", "{\"machine\":" + size.ToString(CultureInfo.InvariantCulture) + "}");
-            FieldInfo drums = typeof(GoldBiterTune).GetField("s_drumJson", BindingFlags.NonPublic | BindingFlags.Static);
-            ((ConfigEntry<string>)drums.GetValue(null)).Value = "";
-            typeof(GoldBiterTune).GetField("s_posesReady", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            Post("/save");
-            Assert.Equal(signY, sign.localPosition.y, 1e-3f);
-            Assert.Equal(before["drums"].ToString(), State()["drums"].ToString());
+                // Restore: the old size through the route, the empty pose table directly, then save.
+                Post("/apply", "{\"machine\":" + size.ToString(CultureInfo.InvariantCulture) + "}");
+                FieldInfo drums = typeof(GoldBiterTune).GetField("s_drumJson", BindingFlags.NonPublic | BindingFlags.Static);
+                ((ConfigEntry<string>)drums.GetValue(null)).Value = "";
+                typeof(GoldBiterTune).GetField("s_posesReady", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+                Post("/save");
+                Assert.Equal(signY, sign.localPosition.y, 1e-3f);
+                Assert.Equal(before["drums"].ToString(), State()["drums"].ToString());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Host.Clear();
         }
 
