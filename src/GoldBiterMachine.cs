@@ -1138,8 +1138,11 @@ namespace GoldBiter
             // Only the owner may roll. Any other peer ignores the request, and the requester gets
             // no refund from it.
             if (!IsOwner()) return;
-            Player spinner = Player.GetPlayer(sender);
-            // GetPlayer can miss the local player when the sender is this peer.
+            // The sender is a peer uid, not a player id, so the spinner is the player that peer made.
+            Player spinner = null;
+            foreach (Player p in Player.GetAllPlayers())
+                if (p != null && p.GetZDOID().UserID == sender) { spinner = p; break; }
+            // The local player is taken when the sender is this peer and the lookup missed it.
             if (spinner == null && Player.m_localPlayer != null && ZNet.GetUID() == sender)
                 spinner = Player.m_localPlayer;
             if (spinner == null || !BeginSpin(spinner))
@@ -2194,7 +2197,7 @@ namespace GoldBiter
                 away.y = 0.4f;
                 // A character at the centre gets the throw direction, so the push never normalises
                 // a zero vector.
-                if (away.sqrMagnitude < 0.04f) away = dir + Vector3.up * 0.4f;
+                if (away.x * away.x + away.z * away.z < 0.04f) away = dir + Vector3.up * 0.4f;
                 var hit = new HitData();
                 hit.m_damage.m_blunt = blunt;
                 hit.m_damage.m_poison = poison;

@@ -36,6 +36,9 @@ public class Character : MonoBehaviour
 
     public bool IsDead() { return m_currentHealth <= 0f; }
 
+    // Every character here is made by this peer, the only one.
+    public ZDOID GetZDOID() { return new ZDOID(ZNet.GetUID()); }
+
     public virtual Vector3 GetEyePoint() { return transform.position; }
 
     public void Damage(HitData hit)

@@ -34,6 +34,8 @@ public class Player : Humanoid
         return null;
     }
 
+    public static List<Player> GetAllPlayers() { return s_players; }
+
     public long GetPlayerID() { return m_playerID; }
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
