@@ -61,6 +61,7 @@ namespace GoldBiter
             }
             m_axis = axis.normalized;
             m_flying = true;
+            m_time = 0f;
             transform.position = from;
             transform.rotation = m_rest;
         }

@@ -147,6 +147,10 @@ internal static class GoldBiterGlb
 					nodes[i].transform.SetParent(root.transform, false);
 			}
 		}
+		// Nodes in no scene are not shown, so they are not left loose beside the root.
+		for (var i = 0; i < nodes.Length; i++)
+			if (nodes[i].transform.parent == null)
+				Object.Destroy(nodes[i]);
 		return root;
 	}
 
@@ -262,7 +266,7 @@ internal static class GoldBiterGlb
 			Object.Destroy(tex);
 			return null;
 		}
-		tex.wrapMode = TextureWrapMode.Clamp;
+		tex.wrapMode = TextureWrapMode.Repeat;
 		tex.filterMode = FilterMode.Bilinear;
 		// Mipmaps are built, then the CPU copy is released, so the texture can no longer be read.
 		tex.Apply(true, true);
@@ -312,6 +316,9 @@ internal static class GoldBiterGlb
 			var fullNormals = true;
 			for (var p = 0; p < gMesh.primitives.Length; p++)
 			{
+				// Each primitive keeps its submesh, empty when it is skipped, so submesh p still
+				// takes primitive p's material.
+				tris.Add(new int[0]);
 				var prim = gMesh.primitives[p];
 				if (prim == null || prim.attributes == null || prim.attributes.POSITION < 0)
 					continue;
@@ -358,7 +365,7 @@ internal static class GoldBiterGlb
 					indices[t + 2] = swap + vertexStart;
 					indices[t + 1] += vertexStart;
 				}
-				tris.Add(indices);
+				tris[p] = indices;
 			}
 			if (vertices.Count == 0 || tris.Count == 0)
 				continue;

@@ -304,7 +304,7 @@ namespace UnityEngine
     public enum LightType { Point = 2 }
     public enum LightShadows { None = 0 }
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Clamp = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
     public enum FilterMode { Point = 0, Bilinear = 1 }
     public enum TextAnchor { MiddleCenter = 4 }
     public enum TextAlignment { Center = 1 }
