@@ -162,7 +162,7 @@ namespace GoldBiter
         const int FaceCount = 6;
         const int PackBase = 1000;
 
-        public static void Place(UnityEngine.Transform parent, UnityEngine.Vector3 localPos, UnityEngine.Quaternion rot)
+        public static void Place(Transform parent, Vector3 localPos, Quaternion rot)
         {
             Build(parent, localPos, rot, MoxxiCab, networked: true, piece: false);
         }
@@ -404,7 +404,7 @@ namespace GoldBiter
 
                 // Collider for the player's ray. Thin decorations must not have one.
                 var col = new Bounds(new Vector3(0f, 0.85f, 0f), new Vector3(1.40f, 1.70f, 0.85f));
-                BoxCollider box = ((Component)root).gameObject.AddComponent<BoxCollider>();
+                BoxCollider box = root.gameObject.AddComponent<BoxCollider>();
                 box.center = col.center;
                 box.size = col.size + new Vector3(0.2f, 0.08f, 0.16f);
 
@@ -694,12 +694,11 @@ namespace GoldBiter
             }
             if (!any) return;
 
-            Transform into = Hinge(art, null);
+            Transform pivot = Hinge(art, null);
             // Pivot where the arms meet the base.
-            Bounds measured = box;
-            into.localPosition = new Vector3(measured.center.x, measured.min.y, measured.center.z);
+            pivot.localPosition = new Vector3(box.center.x, box.min.y, box.center.z);
             for (int i = 0; i < arms.Count; i++)
-                arms[i].SetParent(into, true);
+                arms[i].SetParent(pivot, true);
             GoldBiterPlugin.Log.LogInfo("Gold-Biter: lever handle is " + names + ".");
         }
 
@@ -798,7 +797,7 @@ namespace GoldBiter
             visual.localPosition = lift;
 
             BoxCollider col = root.GetComponent<BoxCollider>();
-            if (col == null) col = ((Component)root).gameObject.AddComponent<BoxCollider>();
+            if (col == null) col = root.gameObject.AddComponent<BoxCollider>();
             col.center = fitted.center * size + lift;
             col.size = fitted.size * size + new Vector3(0.2f, 0.08f, 0.16f) * size;
         }
@@ -964,10 +963,10 @@ namespace GoldBiter
             m_nview = GetComponent<ZNetView>();
             if (m_nview != null)
             {
-                m_nview.Register(RpcSpin, new System.Action<long>(RPC_PlaySpinEffects));
-                m_nview.Register(RpcRefund, new System.Action<long>(RPC_Refund));
-                m_nview.Register<string, string>("GoldBiter_Ledger", new System.Action<long, string, string>(RPC_Ledger));
-                m_nview.Register<int>("GoldBiter_Jackpot", new System.Action<long, int>(RPC_Jackpot));
+                m_nview.Register(RpcSpin, new Action<long>(RPC_PlaySpinEffects));
+                m_nview.Register(RpcRefund, new Action<long>(RPC_Refund));
+                m_nview.Register<string, string>("GoldBiter_Ledger", new Action<long, string, string>(RPC_Ledger));
+                m_nview.Register<int>("GoldBiter_Jackpot", new Action<long, int>(RPC_Jackpot));
             }
             m_reels = new Transform[3];
             CacheVisuals();
@@ -1459,7 +1458,7 @@ namespace GoldBiter
             spot.type = LightType.Point;
             spot.color = new Color(1f, 0.78f, 0.25f);
             spot.range = 3.2f;
-            spot.shadows = UnityEngine.LightShadows.None;
+            spot.shadows = LightShadows.None;
             spot.enabled = false;
             return spot;
         }
@@ -2064,7 +2063,7 @@ namespace GoldBiter
             glow.color = new Color(1f, 0.45f, 0.12f);
             glow.range = 4f;
             glow.intensity = 2.2f;
-            glow.shadows = UnityEngine.LightShadows.None;
+            glow.shadows = LightShadows.None;
 
             var fuse = body.AddComponent<GoldBiterBombFuse>();
             fuse.Kick(spawn, hand, toward);
@@ -2094,7 +2093,7 @@ namespace GoldBiter
             glow.color = new Color(1f, 0.45f, 0.12f);
             glow.range = 6f;
             glow.intensity = 2.6f;
-            glow.shadows = UnityEngine.LightShadows.None;
+            glow.shadows = LightShadows.None;
 
             body.AddComponent<GoldBiterBombFuse>().DropFromSky(land);
         }
