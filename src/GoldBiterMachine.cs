@@ -269,22 +269,22 @@ namespace GoldBiter
                 Wear(prefab);
                 Stamp(prefab, cab);
 
-                var made = prefab.GetComponent<Piece>();
-                if (made == null) made = prefab.AddComponent<Piece>();
-                made.m_name = cab.Title;
-                made.m_description = blurb;
-                made.m_category = PieceManager.Instance.AddPieceCategory("DFG");
-                made.m_craftingStation = null;
-                made.m_groundPiece = true;
-                made.m_groundOnly = false;
-                made.m_cultivatedGroundOnly = false;
-                made.m_canBeRemoved = true;
-                made.m_clipGround = true;
-                made.m_resources = Requirements();
+                var piece = prefab.GetComponent<Piece>();
+                if (piece == null) piece = prefab.AddComponent<Piece>();
+                piece.m_name = cab.Title;
+                piece.m_description = blurb;
+                piece.m_category = PieceManager.Instance.AddPieceCategory("DFG");
+                piece.m_craftingStation = null;
+                piece.m_groundPiece = true;
+                piece.m_groundOnly = false;
+                piece.m_cultivatedGroundOnly = false;
+                piece.m_canBeRemoved = true;
+                piece.m_clipGround = true;
+                piece.m_resources = Requirements();
                 Sprite icon = Icon();
-                made.m_icon = icon;
+                piece.m_icon = icon;
 
-                var made2 = new PieceConfig
+                var config = new PieceConfig
                 {
                     Name = cab.Title,
                     Description = blurb,
@@ -293,7 +293,7 @@ namespace GoldBiter
                     Enabled = true,
                     Icon = icon,
                 };
-                PieceManager.Instance.AddPiece(new CustomPiece(prefab, false, made2));
+                PieceManager.Instance.AddPiece(new CustomPiece(prefab, false, config));
                 PieceManager.Instance.RegisterPieceInPieceTable(prefab, "Hammer", "DFG");
             }
             else
@@ -775,8 +775,8 @@ namespace GoldBiter
             // Normalises the art to 1.85 m tall. Width is clamped to at least 0.25, so the art
             // cannot collapse flat.
             float full = 1.85f / Mathf.Max(0.05f, native.size.y);
-            float thickness = Mathf.Max(0.25f, GoldBiterTune.Width);
-            src.localScale = new Vector3(full * thickness, full, full);
+            float width = Mathf.Max(0.25f, GoldBiterTune.Width);
+            src.localScale = new Vector3(full * width, full, full);
 
             Bounds fit = MeshBoundsIn(src, space);
             // Lifts the base to 0.17 m below the holder origin. ApplySize and Landing use the same
@@ -1516,10 +1516,10 @@ namespace GoldBiter
                 if (wash != null || !lit) return;
             }
 
-            Color lit_tint = lit
+            Color tint = lit
                 ? Color.Lerp(Color.white, new Color(2.4f, 1.7f, 0.7f), Mathf.Clamp01(bright))
                 : Color.white;
-            Color lit_emis = lit ? new Color(1.5f, 0.9f, 0.25f) * (4f * bright) : Color.black;
+            Color emission = lit ? new Color(1.5f, 0.9f, 0.25f) * (4f * bright) : Color.black;
             foreach (Renderer rend in reel.GetComponentsInChildren<Renderer>(true))
             {
                 if (rend == null) continue;
@@ -1530,10 +1530,10 @@ namespace GoldBiter
                 rend.SetPropertyBlock(null);
                 Material mat = rend.material;
                 if (mat == null) continue;
-                if (mat.HasProperty("_Color")) mat.SetColor("_Color", lit_tint);
+                if (mat.HasProperty("_Color")) mat.SetColor("_Color", tint);
                 if (mat.HasProperty("_EmissionColor"))
                 {
-                    mat.SetColor("_EmissionColor", lit_emis);
+                    mat.SetColor("_EmissionColor", emission);
                     if (lit) mat.EnableKeyword("_EMISSION");
                     else mat.DisableKeyword("_EMISSION");
                 }
@@ -1757,14 +1757,14 @@ namespace GoldBiter
             Player player = Player.m_localPlayer;
             if (player == null) return;
             GoldBiterMachine m = GoldBiterTune.Nearest(player.transform.position);
-            Vector3 s = m != null ? m.Mouth() + Vector3.up * 1.2f : player.transform.position + Vector3.up * 1.2f;
-            string buff = GoldBiterCrate.NextRocket();
-            if (!GoldBiterCrate.LaunchRocket(s, buff))
+            Vector3 at = m != null ? m.Mouth() + Vector3.up * 1.2f : player.transform.position + Vector3.up * 1.2f;
+            string rocket = GoldBiterCrate.NextRocket();
+            if (!GoldBiterCrate.LaunchRocket(at, rocket))
             {
                 player.Message(MessageHud.MessageType.Center, "No firework.");
                 return;
             }
-            player.Message(MessageHud.MessageType.Center, buff);
+            player.Message(MessageHud.MessageType.Center, rocket);
         }
 
         /// A random fish comes out of the reels and heckles the player.
@@ -1787,9 +1787,9 @@ namespace GoldBiter
             quiet.SetActive(false);
             GameObject body = UnityEngine.Object.Instantiate(prefab, quiet.transform);
             body.SetActive(false);
-            foreach (Component keep in body.GetComponentsInChildren<Component>(true))
-                if (keep != null && !(keep is Transform) && !(keep is MeshFilter) && !(keep is Renderer))
-                    UnityEngine.Object.DestroyImmediate(keep);
+            foreach (Component part in body.GetComponentsInChildren<Component>(true))
+                if (part != null && !(part is Transform) && !(part is MeshFilter) && !(part is Renderer))
+                    UnityEngine.Object.DestroyImmediate(part);
 
             RandomSpeak chat = body.GetComponentInChildren<RandomSpeak>(true);
             if (chat == null) chat = body.AddComponent<RandomSpeak>();
@@ -1823,8 +1823,8 @@ namespace GoldBiter
             body.SetActive(true);
             UnityEngine.Object.Destroy(quiet);
 
-            var hover = body.AddComponent<GoldBiterFishHeckle>();
-            hover.Launch(spit, FishHover(), Court(), chat, this);
+            var heckle = body.AddComponent<GoldBiterFishHeckle>();
+            heckle.Launch(spit, FishHover(), Court(), chat, this);
             GoldBiterPlugin.Log.LogInfo("Gold-Biter: " + chat.m_topic + " heckles after a dry streak.");
             return true;
         }
@@ -2049,7 +2049,7 @@ namespace GoldBiter
         {
             if (machine == null) return;
             Vector3 spawn = machine.Mouth();
-            Vector3 hand = GoldBiterTune.GrenadeSpot(machine);
+            Vector3 land = GoldBiterTune.GrenadeSpot(machine);
             Vector3 toward = machine.Court();
 
             var body = new GameObject("GoldBiterGrenade")
@@ -2066,7 +2066,7 @@ namespace GoldBiter
             glow.shadows = LightShadows.None;
 
             var fuse = body.AddComponent<GoldBiterBombFuse>();
-            fuse.Kick(spawn, hand, toward);
+            fuse.Kick(spawn, land, toward);
 
             // A modest push at the mouth as it leaves.
             Shove(spawn, toward, 1.5f, 22f, 1f, 0f);
@@ -2237,10 +2237,10 @@ namespace GoldBiter
             if (ObjectDB.instance != null)
             {
                 GameObject go = ObjectDB.instance.GetItemPrefab("Coins");
-                ItemDrop id = go != null ? go.GetComponent<ItemDrop>() : null;
-                if (id != null && id.m_itemData != null && id.m_itemData.m_shared != null
-                    && !string.IsNullOrEmpty(id.m_itemData.m_shared.m_name))
-                    return id.m_itemData.m_shared.m_name;
+                ItemDrop item = go != null ? go.GetComponent<ItemDrop>() : null;
+                if (item != null && item.m_itemData != null && item.m_itemData.m_shared != null
+                    && !string.IsNullOrEmpty(item.m_itemData.m_shared.m_name))
+                    return item.m_itemData.m_shared.m_name;
             }
             // Fallback token when ObjectDB is not ready; CountItems matches this name.
             return "$item_coins";
