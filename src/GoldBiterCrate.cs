@@ -363,9 +363,9 @@ namespace GoldBiter
             inventory.RemoveItem(item, 1);
 
             // About 0.7 m in front of the player and 1.15 m up, near chest height.
-            Vector3 band = player.transform.position + player.transform.forward * 0.7f + Vector3.up * 1.15f;
-            ShowOpener(band, player.transform.rotation);
-            Fireworks(band);
+            Vector3 spot = player.transform.position + player.transform.forward * 0.7f + Vector3.up * 1.15f;
+            ShowOpener(spot, player.transform.rotation);
+            Fireworks(spot);
 
             player.Message(MessageHud.MessageType.Center, name + ". " + GoldLine() + ".");
         }
@@ -550,22 +550,22 @@ namespace GoldBiter
             {
                 return;
             }
-            var band = UnityEngine.Object.Instantiate(source, pos, facing);
-            band.name = "loot_opener";
-            band.SetActive(true);
-            band.transform.localScale = Vector3.one;
+            var opener = UnityEngine.Object.Instantiate(source, pos, facing);
+            opener.name = "loot_opener";
+            opener.SetActive(true);
+            opener.transform.localScale = Vector3.one;
 
             // Scale it so its longest side is a fixed size, whatever size the
             // model was made at.
-            var bounds = WorldBounds(band.transform);
+            var bounds = WorldBounds(opener.transform);
             float longest = Mathf.Max(bounds.size.x, Mathf.Max(bounds.size.y, bounds.size.z));
             // The longest side is forced to 0.42. For example, a model 2.1 long is scaled by 0.2.
             // The divisor is held at 0.05 or more, so a tiny model is never blown up without
             // limit.
             float s = 0.42f / Mathf.Max(0.05f, longest);
-            band.transform.localScale = Vector3.one * s;
+            opener.transform.localScale = Vector3.one * s;
 
-            var colliders = band.GetComponentsInChildren<Collider>(true);
+            var colliders = opener.GetComponentsInChildren<Collider>(true);
             for (int i = 0; i < colliders.Length; i++)
             {
                 if (colliders[i] != null)
@@ -574,7 +574,7 @@ namespace GoldBiter
                     UnityEngine.Object.Destroy(colliders[i]);
                 }
             }
-            band.AddComponent<GoldBiterOpenerFlash>().Begin();
+            opener.AddComponent<GoldBiterOpenerFlash>().Begin();
         }
 
         private static void HideVanilla(GameObject item)

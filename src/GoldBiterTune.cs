@@ -68,7 +68,7 @@ namespace GoldBiter
         private static bool s_fishShown;
         private static GameObject s_fishMark;
         private static bool s_grenadeShown;
-        private static GameObject s_grenade;
+        private static GameObject s_grenadeMark;
 
         // ----- Reel framing -----------------------------------------------
         public static float Machine { get { return V(s_machine, 1.25f); } }
@@ -475,22 +475,22 @@ namespace GoldBiter
                 ? Nearest(Player.m_localPlayer.transform.position) : null;
             if (!s_grenadeShown || near == null)
             {
-                if (s_grenade != null) s_grenade.SetActive(false);
+                if (s_grenadeMark != null) s_grenadeMark.SetActive(false);
                 return;
             }
 
-            if (s_grenade == null)
+            if (s_grenadeMark == null)
             {
-                s_grenade = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-                s_grenade.name = "grenade_mark";
-                Collider col = s_grenade.GetComponent<Collider>();
+                s_grenadeMark = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+                s_grenadeMark.name = "grenade_mark";
+                Collider col = s_grenadeMark.GetComponent<Collider>();
                 if (col != null) UnityEngine.Object.Destroy(col);
-                Renderer r = s_grenade.GetComponent<Renderer>();
+                Renderer r = s_grenadeMark.GetComponent<Renderer>();
                 if (r != null) r.material.color = new Color(0.25f, 0.9f, 0.2f, 0.9f);
             }
-            s_grenade.SetActive(true);
-            s_grenade.transform.localScale = Vector3.one * 0.45f;
-            s_grenade.transform.position = GrenadeSpot(near);
+            s_grenadeMark.SetActive(true);
+            s_grenadeMark.transform.localScale = Vector3.one * 0.45f;
+            s_grenadeMark.transform.position = GrenadeSpot(near);
         }
 
         private static void Each(Action<GoldBiterMachine> act)

@@ -99,13 +99,13 @@ namespace GoldBiter
 
             // The prefab and component are looked up by the name "incinerator". Each step can come
             // back null, and that leads to the missing-bolt path.
-            GameObject pickaxe = ZNetScene.instance != null
+            GameObject obliterator = ZNetScene.instance != null
                 ? ZNetScene.instance.GetPrefab("incinerator")
                 : null;
-            Incinerator ax = pickaxe != null
-                ? pickaxe.GetComponent<Incinerator>()
+            Incinerator incinerator = obliterator != null
+                ? obliterator.GetComponent<Incinerator>()
                 : null;
-            GameObject source = ax != null ? ax.m_lightingAOEs : null;
+            GameObject source = incinerator != null ? incinerator.m_lightingAOEs : null;
 
             if (source == null)
             {
