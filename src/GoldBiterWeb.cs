@@ -248,11 +248,7 @@ namespace GoldBiter
         private static string Page()
         {
             return "<!DOCTYPE html><html><head><meta charset='utf-8'><title>Gold-Biter reels</title><style>\n"
-                   + "nav.top{position:sticky;top:0;z-index:20;width:100%;box-sizing:border-box;flex:0 0 auto;font-family:'Segoe UI',Arial,sans-serif;background:#0d1219;border-bottom:1px solid #2b3b4c;padding:6px 14px;display:flex;align-items:center;gap:6px;flex-wrap:wrap}\n"
-                   + "nav.top .brand{color:#ffd760;font-size:12px;text-transform:uppercase;letter-spacing:.8px;margin-right:10px;display:inline-flex;align-items:center;font-weight:600;text-shadow:0 1px 2px rgba(0,0,0,0.5)}\n"
-                   + "nav.top a{color:#9fc3dd;text-decoration:none;font-size:13px;padding:4px 9px;border-radius:5px;transition:background .15s}\n"
-                   + "nav.top a:hover{background:#1a2530}\n"
-                   + "nav.top a.here{background:#3a2b4c;border:1px solid #55406b;color:#efe0ff}\n\n"
+                   + MelvoVia.Web.WebNav.Style + "\n"
                    + "body{margin:0;padding:0;background:#12171e;color:#e6edf3;font-family:'Segoe UI',Arial,sans-serif}\n"
                    + ".wrap{padding:18px 22px 40px;max-width:720px}\n"
                    + "h1{font-size:22px;margin:0 0 6px;color:#ffd760}\n"
